@@ -16,7 +16,6 @@ using Serilog;
 using Serilog.Core;
 using Serilog.Events;
 using Serilog.Sinks.SystemConsole.Themes;
-using UIAComWrapper;
 using WindowsInput;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
@@ -214,6 +213,10 @@ namespace FenreNix
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+
+            // The one StatusViewModel backs the tray icon's menu and tool tip, and registers
+            // itself with SessionManager before any login.
+            ((TaskbarIcon)FindResource("FreedomNotifyIcon")).DataContext = new StatusViewModel();
 
             try {
                 notifyIcon = (TaskbarIcon)FindResource("FreedomNotifyIcon");

@@ -34,6 +34,23 @@ namespace FenreNix
 
         public event PropertyChangedEventHandler PropertyChanged;
 
+        /// <summary>
+        /// Fills the given Blocklists submenu, refreshes it on login and on a timer.
+        /// </summary>
+        public BlocklistSelectionViewModel(MenuItem selectionMenuItem)
+        {
+            sessionManager = SessionManager.Instance;
+            this.selectionMenuItem = selectionMenuItem;
+            selectAllMenuItem = new MenuItem { Header = "Select All", Command = SelectAllCommand, StaysOpenOnClick = true };
+            unselectAllMenuItem = new MenuItem { Header = "Unselect All", Command = UnselectAllCommand, StaysOpenOnClick = true };
+            manageMenuItem = new MenuItem { Header = "Manage Blocklists...", Command = ManageBlocklistsCommand };
+            availableItems = new List<Blocklist>();
+            selectedItems = new HashSet<int>();
+            infoPollingTimer = new SmartDispatcherTimer(DispatcherPriority.Normal) { Interval = Common.NormalUserInfoPollingInterval };
+            infoPollingTimer.Tick += InfoPollingTimer;
+            sessionManager.PropertyChanged += SessionManager_PropertyChanged;
+        }
+
         public bool SelectBlocklistsEnabled
         {
             get { return menuEnabled; }

@@ -40,6 +40,23 @@ namespace FenreNix
         // Polling for device status
         private SmartDispatcherTimer infoPollingTimer;
 
+        /// <summary>
+        /// Fills the given Devices submenu, refreshes it on login and on a timer.
+        /// </summary>
+        public DeviceSelectionViewModel(MenuItem selectionMenuItem)
+        {
+            sessionManager = SessionManager.Instance;
+            this.selectionMenuItem = selectionMenuItem;
+            selectAllMenuItem = new MenuItem { Header = "Select All", Command = SelectAllCommand, StaysOpenOnClick = true };
+            unselectAllMenuItem = new MenuItem { Header = "Unselect All", Command = UnselectAllCommand, StaysOpenOnClick = true };
+            manageMenuItem = new MenuItem { Header = "Manage Devices...", Command = ManageDevicesCommand };
+            availableItems = new List<Device>();
+            selectedItems = new HashSet<int>();
+            infoPollingTimer = new SmartDispatcherTimer(DispatcherPriority.Normal) { Interval = Common.NormalUserInfoPollingInterval };
+            infoPollingTimer.Tick += PollSelections;
+            sessionManager.PropertyChanged += OnSessionChanged;
+        }
+
         // Publics
         public bool SelectDevicesEnabled
         {

@@ -5,6 +5,13 @@ namespace FenreNix
 {
     public static class DotNetChecker
     {
+        public const string DotNetFriendlyVersionMajor = Common.MinimumDotNetVersionString;
+
+        public enum DotNetVersionMajor
+        {
+            Version452 = Common.MinimumDotNetVersion
+        }
+
         /// <summary>
         /// True only when the Release value maps to 4.5.2 or later; a missing key or value gives
         /// false.

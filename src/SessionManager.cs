@@ -825,7 +825,7 @@ namespace FenreNix {
                         // first, so at most one stays open.
                         switch (sessionsRun) {
                             case 1: {
-                                    window = new TrialFirstSession();
+                                    window = new TrialWelcome();
                                     break;
                                 }
                             case 3: {
@@ -835,12 +835,12 @@ namespace FenreNix {
                                 }
                             case 6: {
                                     CloseTrialNotificationWindows();
-                                    window = new TrialSixthSession();
+                                    window = new TrialLastSession();
                                     break;
                                 }
                             case 7: {
                                     CloseTrialNotificationWindows();
-                                    window = new TrialSeventhSession();
+                                    window = new TrialCompleted();
                                     break;
                                 }
                         }
@@ -864,13 +864,13 @@ namespace FenreNix {
         /// Closes only the first open window of each of the first, third and sixth session types.
         /// </summary>
         internal static void CloseTrialNotificationWindows() {
-            var firstSessionPrompt = Application.Current.Windows.OfType<TrialFirstSession>().FirstOrDefault();
+            var firstSessionPrompt = Application.Current.Windows.OfType<TrialWelcome>().FirstOrDefault();
             if (firstSessionPrompt != null) firstSessionPrompt.Close();
 
             var thirdSessionPrompt = Application.Current.Windows.OfType<ThirdSession>().FirstOrDefault();
             if (thirdSessionPrompt != null) thirdSessionPrompt.Close();
 
-            var sixthSessionPrompt = Application.Current.Windows.OfType<TrialSixthSession>().FirstOrDefault();
+            var sixthSessionPrompt = Application.Current.Windows.OfType<TrialLastSession>().FirstOrDefault();
             if (sixthSessionPrompt != null) sixthSessionPrompt.Close();
         }
     }

@@ -10,6 +10,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using FenreNix.Models;
 using FenreNix.Utilities;
+using H.NotifyIcon;
 using Sentry;
 using Serilog;
 
@@ -29,6 +30,20 @@ namespace FenreNix
         private MenuItem customLengthMenuItem;
         private DeviceSelectionViewModel deviceSelectionViewModel;
         public BlocklistSelectionViewModel blocklistSelectionViewModel;
+
+        /// <summary>
+        /// Takes its submenus from the tray icon's menu and builds the Start Session submenu once.
+        /// </summary>
+        public StartSessionViewModel()
+        {
+            sessionManager = SessionManager.Instance;
+            var trayMenu = ((TaskbarIcon)Application.Current.FindResource("FreedomNotifyIcon")).ContextMenu;
+            startSessionMenuItem = (MenuItem)LogicalTreeHelper.FindLogicalNode(trayMenu, "StartSessionMenuItem");
+            customLengthMenuItem = new MenuItem { Header = "Custom Length...", Command = AddCustomTimeCommand };
+            deviceSelectionViewModel = new DeviceSelectionViewModel((MenuItem)LogicalTreeHelper.FindLogicalNode(trayMenu, "DevicesMenuItem"));
+            blocklistSelectionViewModel = new BlocklistSelectionViewModel((MenuItem)LogicalTreeHelper.FindLogicalNode(trayMenu, "BlocklistsMenuItem"));
+            UpdateStartSessionMenu();
+        }
 
         // Publics
         public bool StartSessionEnabled

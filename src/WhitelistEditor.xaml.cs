@@ -75,7 +75,7 @@ namespace FenreNix
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            Process.Start(e.Uri.AbsoluteUri);
+            PageLoader.OpenURL(e.Uri.AbsoluteUri);
             e.Handled = true;
         }
 

@@ -112,7 +112,7 @@ namespace FenreNix.Controllers.BrowserUIAModels
                 ),
                 (
                     "Vivaldi",
-                    new EditControlTypeGetUrlStrategy(),
+                    new EditControlTypeGetUrlStrategy(0),
                     new ValuePatternBlockStrategy(),
                     new LegacyValuePatternBlockStrategy()
                 ),
