@@ -308,6 +308,7 @@ namespace FenreNix.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("01/01/0001 00:00:00")]
         public global::System.DateTime AppStartedAt {
             get {
                 return ((global::System.DateTime)(this["AppStartedAt"]));
@@ -319,6 +320,7 @@ namespace FenreNix.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("01/01/0001 00:00:00")]
         public global::System.DateTime DebuggingUIATimestamp {
             get {
                 return ((global::System.DateTime)(this["DebuggingUIATimestamp"]));
@@ -330,6 +332,7 @@ namespace FenreNix.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("01/01/0001 00:00:00")]
         public global::System.DateTime LoggedInAt {
             get {
                 return ((global::System.DateTime)(this["LoggedInAt"]));
@@ -341,6 +344,7 @@ namespace FenreNix.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("01/01/0001 00:00:00")]
         public global::System.DateTime LastSessionPoll {
             get {
                 return ((global::System.DateTime)(this["LastSessionPoll"]));
@@ -352,6 +356,7 @@ namespace FenreNix.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("01/01/0001 00:00:00")]
         public global::System.DateTime MessengerConnectedAt {
             get {
                 return ((global::System.DateTime)(this["MessengerConnectedAt"]));
@@ -363,6 +368,7 @@ namespace FenreNix.Properties {
 
         [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("01/01/0001 00:00:00")]
         public global::System.DateTime LastSocketTimestamp {
             get {
                 return ((global::System.DateTime)(this["LastSocketTimestamp"]));
