@@ -214,10 +214,6 @@ namespace FenreNix
         {
             base.OnStartup(e);
 
-            // The one StatusViewModel backs the tray icon's menu and tool tip, and registers
-            // itself with SessionManager before any login.
-            ((TaskbarIcon)FindResource("FreedomNotifyIcon")).DataContext = new StatusViewModel();
-
             try {
                 notifyIcon = (TaskbarIcon)FindResource("FreedomNotifyIcon");
                 // Failure to create the tray icon is reported but not fatal; notifyIcon may then
@@ -226,6 +222,10 @@ namespace FenreNix
             } catch (Exception error) {
                 SentrySdk.CaptureException(error);
             }
+
+            // The one StatusViewModel backs the tray icon's menu and tool tip, and registers
+            // itself with SessionManager before any login.
+            notifyIcon.DataContext = new StatusViewModel();
 
             // Config and filters load before any login, so the session starts with them in place.
             await ConfigHelper.LoadConfig();
