@@ -37,8 +37,6 @@ namespace FenreNix.Utilities
 
         public static void StartListening()
         {
-            // Removed first so that a second call does not subscribe twice.
-            SystemEvents.UserPreferenceChanged -= OnUserPreferenceChanged;
             SystemEvents.UserPreferenceChanged += OnUserPreferenceChanged;
         }
 
