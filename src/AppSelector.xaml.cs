@@ -153,7 +153,7 @@ namespace FenreNix
             var application = (WindowsApplicationDisplay) checkBox.DataContext;
             if (checkBox.IsChecked == true)
             {
-                selectedApplications.Add(application.Id, application);
+                selectedApplications[application.Id] = application;
             }
             else
             {

@@ -711,22 +711,21 @@ namespace FenreNix {
             sessionEndTickCount = GetTickCount64() + ((long)sessionStatus.Duration * 1000);
             Log.Debug($"Setting STL: old: {SessionTimeLeft}, new: {sessionStatus.Duration}");
             // Order matters: this setter may start or end the session and run UpdateBlock. A
-            // non-positive duration also empties the list, which the next line then replaces with
-            // EnabledUris.
+            // non-positive duration also empties the list, which is then replaced with
+            // EnabledUris and the filter domains.
             SessionTimeLeft = sessionStatus.Duration;
-            BlockedSites = sessionStatus.EnabledUris;
+            var sites = new List<String>(sessionStatus.EnabledUris);
 
             foreach (var filter in sessionStatus.Filters ?? Enumerable.Empty<string>()) {
                 // Each filter name maps to lib/Blocking/Filters/<name>.txt under the app folder,
                 // read as one domain per line.
                 var domains = File.ReadAllLines(Path.Combine(Path.Combine(AppContext.BaseDirectory, "lib", "Blocking", "Filters"), filter + ".txt"));
                 if (domains != null) {
-                    // This adds to the same list object that BlockedSites now holds, so no
-                    // BlockedSites change is raised for filter domains. Only the UpdateBlock call
-                    // below pushes them out.
-                    BlockedSites.AddRange(domains);
+                    sites.AddRange(domains);
                 }
             }
+            // One new list, so the proxy receives the filter domains with the rest.
+            BlockedSites = sites;
             // Only the first online status raises HasPolledOnce; statuses restored from cache
             // never do.
             if (!hasPolledOnce && !isOffline) {

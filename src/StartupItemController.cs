@@ -23,7 +23,7 @@ namespace FenreNix
 
         public StartupItemController()
         {
-            freedomAppLaunchCommand = Assembly.GetExecutingAssembly().Location;
+            freedomAppLaunchCommand = Environment.ProcessPath;
             // The RunOnce entry starts this same executable with --unload-proxy at next login, so
             // the system proxy is not left pointing at a dead local port after a crash.
             proxyUnloaderLaunchCommand = freedomAppLaunchCommand + " --unload-proxy";

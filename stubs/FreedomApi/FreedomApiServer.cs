@@ -30,14 +30,10 @@ namespace FreedomApi
 
         public FreedomApiServer(int port)
         {
-            Port = port;
             BaseUrl = $"http://127.0.0.1:{port}/";
             listener.Prefixes.Add(BaseUrl);
-            store.SetFilterFile("adult", "adult.example\nxxx.example\nnsfw.example\n", DateTimeOffset.UtcNow);
-            store.SetFilterFile("gambling", "casino.example\nbets.example\npoker.example\n", DateTimeOffset.UtcNow);
+            store.SetFilterFile("adult", "adult.example\nxxx.example\nnsfw.example\n");
         }
-
-        public int Port { get; }
 
         /// <summary>
         /// For example "http://127.0.0.1:5080/", ready to assign to RemoteConfig.FreedomURI.
@@ -52,7 +48,7 @@ namespace FreedomApi
         /// <summary>
         /// Feature flags that are on for every account; any other name answers false.
         /// </summary>
-        public ISet<string> FeatureFlags { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "beta_update" };
+        private static readonly ISet<string> FeatureFlags = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "beta_update" };
 
         /// <summary>
         /// When set, one line per request is written here.
@@ -425,36 +421,17 @@ namespace FreedomApi
 
             var account = issued.Account;
             var device = store.DeviceFor(account, hash, query["device_name"], query["os"]);
-            var concluded = store.Sessions.Count(s => s.AccountId == account.Id && s.End <= DateTimeOffset.UtcNow);
+            // The app reads the user's email only.
             return Json(200, new JObject
             {
                 ["access_token"] = store.IssueAccessToken(account, device),
-                ["user"] = new JObject
-                {
-                    ["email"] = account.Email,
-                    ["id"] = account.Id,
-                    ["logged_in"] = true,
-                    ["name"] = account.Email.Split('@')[0],
-                    ["account_type"] = account.AccountType,
-                    ["sessions_run"] = account.SessionsRun,
-                    ["strong_mode"] = false,
-                    ["timezone_string"] = "UTC",
-                    ["use_twelve_hour_clock"] = false,
-                    ["subscription_manager"] = null,
-                    ["intercom_hash"] = "",
-                    ["store_session_history"] = false,
-                    ["concluded_sessions_count"] = concluded,
-                    ["schedule_removals_remaining"] = 0,
-                    // The app's trial prompts run to a seventh session.
-                    ["trial_sessions_left"] = account.AccountType == "trial" ? Math.Max(0, 7 - account.SessionsRun) : 0,
-                    ["focus_track_id"] = 0,
-                    ["dashboard_theme_preference"] = "light",
-                },
+                ["user"] = new JObject { ["email"] = account.Email },
             });
         }
 
         /// <summary>
-        /// A filter file with ETag and Last-Modified. If-None-Match decides when sent; otherwise
+        /// A filter file with ETag and Last-Modified. If-None-Match (the ETag FiltersLoader saved)
+        /// decides when sent; otherwise
         /// If-Modified-Since gives 304 when the file is not newer than that time.
         /// </summary>
         private Reply FilterFileReply(string name, NameValueCollection headers)
@@ -473,7 +450,7 @@ namespace FreedomApi
             bool notModified;
             if (ifNoneMatch != null)
             {
-                notModified = ifNoneMatch.Split(',').Select(t => t.Trim()).Any(t => t == "*" || t == file.ETag || t == "W/" + file.ETag);
+                notModified = ifNoneMatch.Split(',').Select(t => t.Trim()).Contains(file.ETag);
             }
             else
             {

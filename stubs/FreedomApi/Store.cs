@@ -35,7 +35,7 @@ namespace FreedomApi
         public string Name;
         public List<string> Sites;
         /// <summary>
-        /// Names of curated filters ("adult", "gambling"), each also served as filters/{name}.txt.
+        /// Names of curated filters ("adult"), each also served as filters/{name}.txt.
         /// </summary>
         public List<string> CuratedFilters;
     }
@@ -74,7 +74,6 @@ namespace FreedomApi
         public static readonly Dictionary<int, string> CuratedFilters = new Dictionary<int, string>
         {
             [1] = "adult",
-            [2] = "gambling",
         };
 
         public readonly Dictionary<string, Account> Accounts = new Dictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
@@ -161,16 +160,13 @@ namespace FreedomApi
         }
 
         /// <summary>
-        /// Replaces a filter file's text. The ETag follows the text, and Last-Modified moves
-        /// forward by at least a second so both validators change.
+        /// Sets a filter file's text. The ETag follows the text; Last-Modified is now, in whole
+        /// seconds as the header carries it.
         /// </summary>
-        public void SetFilterFile(string name, string text, DateTimeOffset now)
+        public void SetFilterFile(string name, string text)
         {
+            var now = DateTimeOffset.UtcNow;
             var stamp = new DateTimeOffset(now.UtcTicks - now.UtcTicks % TimeSpan.TicksPerSecond, TimeSpan.Zero);
-            if (FilterFiles.TryGetValue(name, out var old) && stamp <= old.LastModified)
-            {
-                stamp = old.LastModified.AddSeconds(1);
-            }
 
             var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).Substring(0, 16).ToLowerInvariant();
             FilterFiles[name] = new FilterFile { Text = text, ETag = "\"" + hash + "\"", LastModified = stamp };

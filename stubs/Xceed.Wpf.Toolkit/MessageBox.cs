@@ -76,24 +76,15 @@ namespace Xceed.Wpf.Toolkit
                 HorizontalAlignment = HorizontalAlignment.Right
             };
 
-            switch (button)
+            // The app asks for YesNo or OK only.
+            if (button == MessageBoxButton.YesNo)
             {
-                case MessageBoxButton.OKCancel:
-                    buttons.Children.Add(MakeButton("OK", MessageBoxResult.OK, true, false));
-                    buttons.Children.Add(MakeButton("Cancel", MessageBoxResult.Cancel, false, true));
-                    break;
-                case MessageBoxButton.YesNo:
-                    buttons.Children.Add(MakeBoundButton(YesButtonContentProperty, MessageBoxResult.Yes, true));
-                    buttons.Children.Add(MakeBoundButton(NoButtonContentProperty, MessageBoxResult.No, false));
-                    break;
-                case MessageBoxButton.YesNoCancel:
-                    buttons.Children.Add(MakeBoundButton(YesButtonContentProperty, MessageBoxResult.Yes, true));
-                    buttons.Children.Add(MakeBoundButton(NoButtonContentProperty, MessageBoxResult.No, false));
-                    buttons.Children.Add(MakeButton("Cancel", MessageBoxResult.Cancel, false, true));
-                    break;
-                default:
-                    buttons.Children.Add(MakeButton("OK", MessageBoxResult.OK, true, true));
-                    break;
+                buttons.Children.Add(MakeBoundButton(YesButtonContentProperty, MessageBoxResult.Yes, true));
+                buttons.Children.Add(MakeBoundButton(NoButtonContentProperty, MessageBoxResult.No, false));
+            }
+            else
+            {
+                buttons.Children.Add(MakeButton("OK", MessageBoxResult.OK, true, true));
             }
 
             panel.Children.Add(buttons);
@@ -110,8 +101,8 @@ namespace Xceed.Wpf.Toolkit
 
         /// <summary>
         /// Shows a modal box whose look (and Yes/No labels) the style sets, and returns the button
-        /// pressed. Closing the box without a button gives Cancel when there is a Cancel button,
-        /// OK for an OK-only box, and None for a Yes/No box.
+        /// pressed. Closing the box without a button gives OK for an OK box and None for a Yes/No
+        /// box.
         /// </summary>
         public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, Style style)
         {
@@ -122,16 +113,7 @@ namespace Xceed.Wpf.Toolkit
 
         private MessageBoxResult ClosedResult()
         {
-            switch (button)
-            {
-                case MessageBoxButton.OKCancel:
-                case MessageBoxButton.YesNoCancel:
-                    return MessageBoxResult.Cancel;
-                case MessageBoxButton.YesNo:
-                    return MessageBoxResult.None;
-                default:
-                    return MessageBoxResult.OK;
-            }
+            return button == MessageBoxButton.YesNo ? MessageBoxResult.None : MessageBoxResult.OK;
         }
 
         private Button MakeButton(object content, MessageBoxResult result, bool isDefault, bool isCancel)

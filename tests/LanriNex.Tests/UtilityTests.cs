@@ -7,6 +7,7 @@ using FenreNix.Models;
 using FenreNix.Properties;
 using FenreNix.Utilities;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LanriNex.Tests
@@ -20,13 +21,31 @@ namespace LanriNex.Tests
         public void SessionCacheGivesBackTheTimeLeftUntilPurged()
         {
             SessionCacheUtility.Save(new SessionStatus { Duration = 600, EnabledUris = new List<string> { "a.com" } });
+            SaveTimeOfTheCache(TimeSpan.FromSeconds(100));
 
             var cached = SessionCacheUtility.Get();
-            Assert.InRange(cached.Duration, 595, 600);
+            Assert.InRange(cached.Duration, 495, 500);
             Assert.Equal(new List<string> { "a.com" }, cached.EnabledUris);
+
+            SaveTimeOfTheCache(TimeSpan.FromSeconds(700));
+            Assert.Null(SessionCacheUtility.Get());
+
+            SaveTimeOfTheCache(TimeSpan.Zero);
+            Assert.NotNull(SessionCacheUtility.Get());
 
             SessionCacheUtility.Purge();
             Assert.Null(SessionCacheUtility.Get());
+        }
+
+        /// <summary>
+        /// Moves the save time in the utility's own file back by the given span from now.
+        /// </summary>
+        private static void SaveTimeOfTheCache(TimeSpan ago)
+        {
+            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Beltaren", "session-cache.json");
+            var cache = JObject.Parse(File.ReadAllText(file));
+            cache["SavedAt"] = DateTime.UtcNow - ago;
+            File.WriteAllText(file, cache.ToString());
         }
 
         [Fact]

@@ -31,7 +31,7 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
                 InputSimulatorWrapper.Instance.Keyboard.ModifiedKeyStroke(VirtualKeyCode.CONTROL, VirtualKeyCode.VK_A);
 
                 Thread.Sleep(50);
-                InputSimulatorWrapper.Instance.Keyboard.TextEntry("https://blocked.example");
+                InputSimulatorWrapper.Instance.Keyboard.TextEntry(Common.BlockedSiteUrl);
 
                 Thread.Sleep(50);
                 InputSimulatorWrapper.Instance.Keyboard.KeyPress(VirtualKeyCode.RETURN);

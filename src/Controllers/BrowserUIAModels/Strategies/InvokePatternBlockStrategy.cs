@@ -35,7 +35,7 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
                     // Ctrl+A selects the current text so the typed address replaces it.
                     InputSimulatorWrapper.Instance.Keyboard.ModifiedKeyStroke(VirtualKeyCode.CONTROL, VirtualKeyCode.VK_A);
 
-                    InputSimulatorWrapper.Instance.Keyboard.TextEntry("https://blocked.example");
+                    InputSimulatorWrapper.Instance.Keyboard.TextEntry(Common.BlockedSiteUrl);
                 }
             }
             catch (Exception ex)

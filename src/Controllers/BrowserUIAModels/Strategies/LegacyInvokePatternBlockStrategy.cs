@@ -25,7 +25,7 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
 
                 LogDebugUIA("Set url value");
                 InputSimulatorWrapper.Instance.Keyboard.ModifiedKeyStroke(VirtualKeyCode.CONTROL, VirtualKeyCode.VK_A);
-                InputSimulatorWrapper.Instance.Keyboard.TextEntry("https://blocked.example");
+                InputSimulatorWrapper.Instance.Keyboard.TextEntry(Common.BlockedSiteUrl);
 
                 LogDebugUIA("Sleeping");
                 // The 250 ms pause gives the typed text time to land before focus and Enter.

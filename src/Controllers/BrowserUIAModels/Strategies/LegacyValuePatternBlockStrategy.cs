@@ -24,7 +24,7 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
                 var valuePattern = invokePatternObj as ValuePattern;
 
                 LogDebugUIA("Set url value");
-                valuePattern.SetValue("https://blocked.example");
+                valuePattern.SetValue(Common.BlockedSiteUrl);
 
                 LogDebugUIA("Sleeping");
                 Thread.Sleep(250);

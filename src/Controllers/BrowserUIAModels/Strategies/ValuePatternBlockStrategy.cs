@@ -28,9 +28,9 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
                     var valuePattern = invokePatternObj as ValuePattern;
                     // When the field already holds the block address, setting it again raises no
                     // text-changed event, so the handler is called directly.
-                    if (valuePattern.Current.Value != "https://blocked.example")
+                    if (valuePattern.Current.Value != Common.BlockedSiteUrl)
                     {
-                        valuePattern.SetValue("https://blocked.example");
+                        valuePattern.SetValue(Common.BlockedSiteUrl);
                     }
                     else
                     {
