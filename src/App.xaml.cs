@@ -152,6 +152,8 @@ namespace FenreNix
             
             if (args.Length == 1 && args[0].StartsWith("freedom://")) {
                 var url = args[0];
+                // The exchange is the first API call, and fixes the API address for this process.
+                ConfigHelper.LoadConfig().Wait();
                 BrowserAuthenticationUtility.Authenticate(url).Wait();
             }
 

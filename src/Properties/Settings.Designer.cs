@@ -476,5 +476,18 @@ namespace FenreNix.Properties {
                 this["BlockedApplications"] = value;
             }
         }
+
+        /// <summary>
+        /// When set, the remote config is read from here instead of Common.FreedomRemoteConfigURI,
+        /// so that a local run reaches the stand-ins on this machine.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string RemoteConfigURI {
+            get {
+                return ((string)(this["RemoteConfigURI"]));
+            }
+        }
     }
 }

@@ -16,7 +16,8 @@ namespace FenreNix.Utilities
         }
 
         /// <summary>
-        /// Reads the remote config and sets each RemoteConfig value that it holds. On any failure
+        /// Reads the remote config (from the RemoteConfigURI setting when it is set) and sets each
+        /// RemoteConfig value that it holds. On any failure
         /// the defaults stay. Uses its own client, since HttpClientFactory fixes its base address
         /// on first use.
         /// </summary>
@@ -26,7 +27,8 @@ namespace FenreNix.Utilities
             {
                 using (var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) })
                 {
-                    var content = await httpClient.GetStringAsync(Common.FreedomRemoteConfigURI);
+                    var configURI = Properties.Settings.Default.RemoteConfigURI;
+                    var content = await httpClient.GetStringAsync(string.IsNullOrEmpty(configURI) ? Common.FreedomRemoteConfigURI : configURI);
                     var config = JsonConvert.DeserializeObject<RemoteConfigFile>(content);
                     if (!string.IsNullOrEmpty(config?.FreedomURI))
                     {

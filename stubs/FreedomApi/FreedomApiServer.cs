@@ -27,12 +27,20 @@ namespace FreedomApi
         private readonly HttpListener listener = new HttpListener();
         private readonly Store store = new Store();
         private readonly object gate = new object();
+        private readonly Messenger messenger;
 
         public FreedomApiServer(int port)
         {
             BaseUrl = $"http://127.0.0.1:{port}/";
             listener.Prefixes.Add(BaseUrl);
             store.SetFilterFile("adult", "adult.example\nxxx.example\nnsfw.example\n");
+            messenger = new Messenger(token =>
+            {
+                lock (gate)
+                {
+                    return store.FindGrant(token)?.Device.Id;
+                }
+            }, line => Log?.WriteLine(line));
         }
 
         /// <summary>
@@ -85,7 +93,7 @@ namespace FreedomApi
                     return;
                 }
 
-                _ = Task.Run(() => Handle(context));
+                _ = Messenger.Accepts(context.Request) ? messenger.Serve(context) : Task.Run(() => Handle(context));
             }
         }
 
@@ -168,6 +176,9 @@ namespace FreedomApi
                     return Token(JObject.Parse(body));
                 case ("POST", ["session", "exchange"]):
                     return SessionExchange(query);
+                case ("GET", ["config", "windows", "1.0.json"]):
+                    // The remote config, pointing the app's API and messenger at this stand-in.
+                    return Json(200, new JObject { ["FreedomURI"] = BaseUrl, ["FreedomMessengerURI"] = BaseUrl });
                 case ("GET", ["filters", var file]) when file.EndsWith(".txt", StringComparison.OrdinalIgnoreCase):
                     return FilterFileReply(file.Substring(0, file.Length - 4), request.Headers);
             }
@@ -353,6 +364,7 @@ namespace FreedomApi
             };
             store.Sessions.Add(session);
             grant.Account.SessionsRun++;
+            messenger.PollServer(deviceIds);
             return Json(201, new JObject
             {
                 ["id"] = session.Id,
