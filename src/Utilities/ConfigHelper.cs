@@ -17,9 +17,8 @@ namespace FenreNix.Utilities
 
         /// <summary>
         /// Reads the remote config (from the RemoteConfigURI setting when it is set) and sets each
-        /// RemoteConfig value that it holds. On any failure
-        /// the defaults stay. Uses its own client, since HttpClientFactory fixes its base address
-        /// on first use.
+        /// RemoteConfig value that it holds. On any failure the defaults stay. Uses its own client,
+        /// since HttpClientFactory fixes its base address on first use.
         /// </summary>
         public static async Task LoadConfig()
         {
