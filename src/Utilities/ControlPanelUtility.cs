@@ -21,7 +21,7 @@ namespace FenreNix.Utilities
             foreach (var window in WindowControl.GetAllWindows())
             {
                 var className = new StringBuilder(256);
-                if (GetClassName(window, className, className.Capacity) == 0 || className.ToString() != "CabinetWClass")
+                if (WindowControl.GetClassName(window, className, className.Capacity) == 0 || className.ToString() != "CabinetWClass")
                 {
                     continue;
                 }
@@ -35,9 +35,6 @@ namespace FenreNix.Utilities
                 }
             }
         }
-
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern int GetClassName(IntPtr hWnd, StringBuilder lpClassName, int nMaxCount);
 
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool PostMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);

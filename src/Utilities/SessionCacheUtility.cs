@@ -12,7 +12,7 @@ namespace FenreNix.Utilities
     /// </summary>
     public static class SessionCacheUtility
     {
-        private static readonly string CachePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Beltaren", "session-cache.json");
+        internal static readonly string CachePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Beltaren", "session-cache.json");
 
         private class CachedSessionStatus
         {

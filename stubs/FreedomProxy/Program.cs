@@ -208,11 +208,12 @@ namespace FreedomProxy
                 }
 
                 read.Write(buffer, 0, count);
-                var text = Encoding.Latin1.GetString(read.ToArray());
+                var bytes = read.ToArray();
+                var text = Encoding.Latin1.GetString(bytes);
                 var end = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
                 if (end >= 0)
                 {
-                    return (text.Substring(0, end), read.ToArray().Skip(end + 4).ToArray());
+                    return (text.Substring(0, end), bytes[(end + 4)..]);
                 }
             }
 

@@ -42,10 +42,9 @@ namespace LanriNex.Tests
         /// </summary>
         private static void SaveTimeOfTheCache(TimeSpan ago)
         {
-            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Beltaren", "session-cache.json");
-            var cache = JObject.Parse(File.ReadAllText(file));
+            var cache = JObject.Parse(File.ReadAllText(SessionCacheUtility.CachePath));
             cache["SavedAt"] = DateTime.UtcNow - ago;
-            File.WriteAllText(file, cache.ToString());
+            File.WriteAllText(SessionCacheUtility.CachePath, cache.ToString());
         }
 
         [Fact]
