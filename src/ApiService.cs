@@ -47,7 +47,7 @@ namespace FenreNix
             {
                 Serilog.Log.Information("Posting Session Exchange");
                 string oemName = ManagementHelper.GetDeviceOemName();
-                HttpResponseMessage response = await HttpClientFactory.Get().PostAsync($"session/exchange?session_token={sessionToken}&hash={hash}&os=windows&device_name={oemName}", null);
+                HttpResponseMessage response = await HttpClientFactory.Get().PostAsync($"session/exchange?session_token={Uri.EscapeDataString(sessionToken)}&hash={Uri.EscapeDataString(hash)}&os=windows&device_name={Uri.EscapeDataString(oemName)}", null);
                 string content = await response.Content.ReadAsStringAsync();
                 Serilog.Log.Information("Info status code:" + response.StatusCode);
                 if(!response.IsSuccessStatusCode) 
@@ -255,7 +255,7 @@ namespace FenreNix
                 httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", SessionManager.Instance.authController.OAuthAccessToken);
 
                 var escape = Uri.EscapeDataString(app);
-                var url = $"{FreedomAppUpdatePath}/app/{escape}/device/{SessionManager.Instance.DeviceID}";
+                var url = $"{FreedomAppUpdatePath}app/{escape}/device/{SessionManager.Instance.DeviceID}";
                 HttpResponseMessage response = await httpClient.DeleteAsync(url);
                 Serilog.Log.Debug($"Delete app response: {response.StatusCode}");
             }

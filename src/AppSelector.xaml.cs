@@ -27,10 +27,10 @@ namespace FenreNix
         private readonly Dictionary<string, WindowsApplication> selectedApplications;
         private Dictionary<string, WindowsApplication> currentApplications;
         /// <summary>
-        /// Compares the key sequences in enumeration order rather than as sets. Save is enabled
+        /// Compares the keys as sets, so the order of checking does not count. Save is enabled
         /// whenever the selection differs from the last saved list.
         /// </summary>
-        private bool pendingChanges => currentApplications.Keys.SequenceEqual(selectedApplications.Keys) == false;
+        private bool pendingChanges => currentApplications.Keys.ToHashSet().SetEquals(selectedApplications.Keys) == false;
         private bool uwpApiAvailable = true;
         private IBlockingRepository blockingRepository = BlockingRepositoryFactory.Get();
 
@@ -45,8 +45,9 @@ namespace FenreNix
             saveButton.IsEnabled = false;
             Closing += CloseWindow;
 
-            // Listen for when session ends to re-enable checkboxes
+            // Listen for when session ends to re-enable checkboxes, until this window closes
             statusViewModel.PropertyChanged += StatusViewModel_PropertyChanged;
+            Closed += (sender, e) => statusViewModel.PropertyChanged -= StatusViewModel_PropertyChanged;
         }
 
         // Update list if session becomes active or inactive

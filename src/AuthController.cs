@@ -107,7 +107,7 @@ namespace FenreNix
         {
             string cpu_ID = string.Empty;
 
-            var managementClass1 = new ManagementClass("win32_processor");
+            using var managementClass1 = new ManagementClass("win32_processor");
             ManagementObjectCollection managementObjectCollection;
             try 
             {
@@ -119,6 +119,7 @@ namespace FenreNix
                 return GetSavedUniqueIndentifier(); // use saved UUID
             }
             
+            using (managementObjectCollection)
             foreach(ManagementObject managementObject in managementObjectCollection) 
             {
                 try 
@@ -150,7 +151,7 @@ namespace FenreNix
             try 
             {
                 // Only drive C: is read; other volumes never affect the ID.
-                var managementObject = new ManagementObject("win32_logicaldisk.deviceid=\"" + str1 + ":\"");
+                using var managementObject = new ManagementObject("win32_logicaldisk.deviceid=\"" + str1 + ":\"");
                 managementObject.Get();
                 hard_drivie_id = managementObject["VolumeSerialNumber"].ToString();
                 if (hard_drivie_id.Length <= 4)
@@ -219,9 +220,9 @@ namespace FenreNix
                 catch (System.Reflection.TargetInvocationException ex)
                 {
                     // MD5.Create throws this when FIPS policy is enforced even though FipsChecker
-                    // did not report it. The message is matched by its exact text; any other inner
-                    // exception is rethrown.
-                    if (ex.InnerException is InvalidOperationException iOpEx && iOpEx.Message == "This implementation is not part of the Windows Platform FIPS validated cryptographic algorithms.")
+                    // did not report it. The message is localized, so any InvalidOperationException
+                    // counts; any other inner exception is rethrown.
+                    if (ex.InnerException is InvalidOperationException)
                     {
                         return HashSHA256(str);
                     }

@@ -33,6 +33,7 @@ namespace FenreNix
  
             // Messagebox is parented to new window to force onto taskbar for notifications
             MessageBoxResult messageBoxResult = MessageBox.Show(alertWindow, messageBoxText, caption, MessageBoxButton.YesNo);
+            alertWindow.Close();
 
             if (messageBoxResult == MessageBoxResult.Yes)
             {

@@ -201,11 +201,14 @@ namespace FenreNix
                 newValueList.Add(blocklist);
             try
             {
-                // Save failures are swallowed, so the selection may live only in memory.
+                // A save failure is reported; the selection then lives only in memory.
                 Properties.Settings.Default.BlocklistsSelected = new ArrayList(newValueList);
                 Properties.Settings.Default.Save();
             }
-            catch { };
+            catch (Exception e)
+            {
+                SentrySdk.CaptureException(e);
+            }
         }
         /// <summary>
         /// Always leaves selectedItems non-null. A bad entry stops the loop but keeps the ids read

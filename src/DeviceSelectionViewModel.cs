@@ -115,13 +115,14 @@ namespace FenreNix
             get { return selectedItems; }
             set
             {
-                // Only replacing the whole set runs this setter. Add and Remove on the existing
-                // set do not, so those callers must call UpdateSelectedItems and
-                // SaveDevicesSelectedSetting themselves.
+                // Only replacing the whole set runs this setter, which also saves it. Add and
+                // Remove on the existing set do not, so those callers must call
+                // UpdateSelectedItems and SaveDevicesSelectedSetting themselves.
                 if (selectedItems != value)
                 {
                     selectedItems = value;
                     this.UpdateSelectedItems();
+                    this.SaveDevicesSelectedSetting();
                     this.NotifyPropertyChanged("SelectedItems");
                 }
             }
@@ -254,8 +255,9 @@ namespace FenreNix
                     new ArrayList((ICollection) tmpIDs);
                 Properties.Settings.Default.Save();
             }
-            catch
+            catch (Exception e)
             {
+                SentrySdk.CaptureException(e);
             }
         }
 

@@ -14,7 +14,7 @@ namespace FenreNix
         {
             try
             {
-                RegistryKey key = Registry.LocalMachine.OpenSubKey(
+                using RegistryKey key = Registry.LocalMachine.OpenSubKey(
                     @"System\CurrentControlSet\Control\Lsa\FIPSAlgorithmPolicy");
 
                 if (key != null)

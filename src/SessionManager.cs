@@ -718,8 +718,9 @@ namespace FenreNix {
 
             foreach (var filter in sessionStatus.Filters ?? Enumerable.Empty<string>()) {
                 // Each filter name maps to lib/Blocking/Filters/<name>.txt under the app folder,
-                // read as one domain per line.
-                var domains = File.ReadAllLines(Path.Combine(Path.Combine(AppContext.BaseDirectory, "lib", "Blocking", "Filters"), filter + ".txt"));
+                // read as one domain per line; a name with no such file adds nothing.
+                var filterFile = Path.Combine(Path.Combine(AppContext.BaseDirectory, "lib", "Blocking", "Filters"), filter + ".txt");
+                var domains = File.Exists(filterFile) ? File.ReadAllLines(filterFile) : null;
                 if (domains != null) {
                     sites.AddRange(domains);
                 }

@@ -357,6 +357,7 @@ namespace FenreNix
 
             string messageBoxText = string.Format("To start a session, you must have a least one {0} selected", itemType);
             MessageBox.Show(alertWindow, messageBoxText, title);
+            alertWindow.Close();
         }
 
         // Notifications

@@ -62,7 +62,7 @@ namespace FenreNix
         private bool IsStartupItem(string valueName, string value, bool runOnce = false)
         {
             var path = runOnce ? runOnceOnStartupKeyName : runOnStartupKeyName;
-            var key = Registry.CurrentUser.CreateSubKey(path);
+            using var key = Registry.CurrentUser.CreateSubKey(path);
             var currentValue = key.GetValue(valueName) as string;
             // Counts as enabled only when the stored command equals ours exactly. An entry
             // pointing at another executable path reads as disabled and gets overwritten when the

@@ -513,18 +513,19 @@ namespace FenreNix
                 {
                     return "";
                 }
-                // Seconds left become text. Above 60 seconds the value is rounded up to whole
+                // Seconds left become text. From 60 seconds the value is rounded up to whole
                 // minutes and the seconds are dropped. For example, 90 s shows "2 minutes", 3599 s
-                // shows "1 hour", and 3725 s (62.08 min, rounded up to 63) shows "1 hour 3
-                // minutes". Under a minute only seconds appear, so 45 s shows "45 seconds".
+                // shows "1 hour", 3725 s (62.08 min, rounded up to 63) shows "1 hour 3 minutes"
+                // and 25 hours show "25 hours". Under a minute only seconds appear, so 45 s shows
+                // "45 seconds".
                 TimeSpan ts = new TimeSpan(0, 0, Convert.ToInt32(sessionManager.SessionTimeLeft));
                 StringBuilder output = new StringBuilder();
-                var isMinutes = ts.TotalMinutes > 1;
+                var isMinutes = ts.TotalMinutes >= 1;
                 if (isMinutes)
                 {
                     ts = new TimeSpan(0, (int)Math.Ceiling(ts.TotalMinutes), 0);
                 }
-                var hours = ts.Hours;
+                var hours = (int)ts.TotalHours;
                 var minutes = ts.Minutes;
                 var seconds = ts.Seconds;
                 if (hours > 0)

@@ -86,8 +86,8 @@ namespace FenreNix
         private void debuggingUiaChkBox_Checked(object sender, RoutedEventArgs e)
         {            
             // Checked and Unchecked both route here. IsChecked is null only in the three-state
-            // mode.
-            if (this.debuggingUiaChkBox.IsChecked.HasValue)
+            // mode. Setting the box from the saved value when the window opens changes nothing.
+            if (this.debuggingUiaChkBox.IsChecked.HasValue && this.debuggingUiaChkBox.IsChecked.Value != Properties.Settings.Default.DebuggingUIA)
             {
                 Properties.Settings.Default.DebuggingUIA = this.debuggingUiaChkBox.IsChecked.Value;
                 // Records when the option was last toggled.

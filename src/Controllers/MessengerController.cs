@@ -39,8 +39,8 @@ namespace FenreNix.Controllers
                 // Without an access token the join emit has nothing to authenticate with, so no
                 // connection is attempted.
                 if (String.IsNullOrEmpty(SessionManager.Instance.authController.OAuthAccessToken)) { return; }
-                // Tears down any connected socket first so two sockets never receive the same
-                // pushes.
+                // Tears down any socket first, connected or dropped, so two sockets never receive
+                // the same pushes.
                 await this.Disconnect();
 
                 Log.Information($"Connecting to Messenger");
@@ -66,14 +66,14 @@ namespace FenreNix.Controllers
         {
             try
             {
-                // A socket that exists but is not connected is left in place, so Reconnect can
-                // reuse it.
-                if (this.socket == null || !socket.Connected) { return; }
+                if (this.socket == null) { return; }
 
                 Log.Information("Disconnecting from Messenger");
-                await this.socket.DisconnectAsync();
-                // Cleared only after a successful disconnect; on exception the old socket stays
-                // referenced.
+                if (socket.Connected) { await this.socket.DisconnectAsync(); }
+                // Disposing also stops a dropped socket from reconnecting by itself beside a new
+                // one. Cleared only after a successful disconnect; on exception the old socket
+                // stays referenced.
+                this.socket.Dispose();
                 this.socket = null;
             }
             catch (Exception e)

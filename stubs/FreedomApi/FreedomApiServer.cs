@@ -121,8 +121,8 @@ namespace FreedomApi
                     body = reader.ReadToEnd();
                 }
 
-                // Split the raw path so the double slash ApiService sends in app_device_pairs//app
-                // and trailing slashes do not matter; each segment is then unescaped once.
+                // Split the raw path so trailing slashes do not matter; each segment is then
+                // unescaped once.
                 var path = request.RawUrl.Split('?')[0]
                     .Split('/', StringSplitOptions.RemoveEmptyEntries)
                     .Select(Uri.UnescapeDataString)
