@@ -153,8 +153,9 @@ namespace FenreNix
             if (site.IndexOf("://") == -1)
                 site = "https://" + site;
 
-            var browserUriBuilder = new UriBuilder(site);
-            var browserUri = browserUriBuilder.Uri;
+            // Text that is no URL, such as a search phrase typed in the address bar, is no site.
+            if (!Uri.TryCreate(site, UriKind.Absolute, out var browserUri))
+                return SiteMatchType.None;
 
             // Rebuilt on every check, so edits to Whitelist take effect on the next callback
             // without extra bookkeeping.

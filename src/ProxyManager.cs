@@ -104,7 +104,7 @@ namespace FenreNix
         }
 
         /// <summary>
-        /// The executable is started first; the backup is then taken only if the system proxy
+        /// The executable is started first; the backup is then taken unless the system proxy
         /// already points at our host.
         /// </summary>
         public void StartProxyProgram()
@@ -122,9 +122,9 @@ namespace FenreNix
 
         private void BackupUserProxySettings()
         {
-            // Backup and restore happen only when the settings were already ours. Otherwise the
-            // bck* fields keep their empty defaults and restore is skipped.
-            restoreBackupProxy = windowsProxyManager.ProxyHost.Contains(FreedomProxyHost);
+            // Backup and restore happen only when the settings are the user's own. When they are
+            // already ours, the bck* fields keep their empty defaults and restore is skipped.
+            restoreBackupProxy = !windowsProxyManager.ProxyHost.Contains(FreedomProxyHost);
 
             if (!restoreBackupProxy) return;
 

@@ -71,8 +71,9 @@ namespace FenreNix
             var portNumber = "(?::[0-9]*)?";
             var firstPart = "[a-zA-Z\\u00a1-\\uffff0-9]";
             // A hyphen may only sit between characters and never repeats: "a-b" matches, but "-a",
-            // "a-" and "a--b" do not.
-            var domainName = $"(?:{firstPart}+-?)*{firstPart}+";
+            // "a-" and "a--b" do not. Each hyphen starts its own group, so a name that fails is
+            // not retried in every split of its letters.
+            var domainName = $"{firstPart}+(?:-{firstPart}+)*";
 
             var webpagePathSearchParams = "(?:/.*)?";
             string pattern = "^ *" + protocolPart + "(?:" + domainName + ")(?:\\." + domainName + ")*" + topLevelDomain + portNumber + webpagePathSearchParams + " *$";

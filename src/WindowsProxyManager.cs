@@ -30,9 +30,9 @@ namespace FenreNix
         {
             get
             {
-                // Returns the empty default only if the value is absent; a non-string value would
-                // make the cast throw.
-                return (string)Registry.GetValue(internetSettingsKeyName, "ProxyServer", "");
+                // Returns the empty default if the value or the key is absent; a non-string value
+                // would make the cast throw.
+                return (string)Registry.GetValue(internetSettingsKeyName, "ProxyServer", "") ?? "";
             }
             set
             {
@@ -72,9 +72,8 @@ namespace FenreNix
         {
             get
             {
-                // Casts to int, so a missing ProxyEnable (default false, a bool) makes the getter
-                // throw.
-                return (int)Registry.GetValue(internetSettingsKeyName, "ProxyEnable", false) == 1;
+                // Only a DWORD 1 counts; a missing value or key reads as false.
+                return Registry.GetValue(internetSettingsKeyName, "ProxyEnable", 0) is 1;
             }
             set
             {

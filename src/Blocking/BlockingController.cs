@@ -50,12 +50,15 @@ namespace FenreNix.Blocking
 
         private void OnProcessBlocked(object sender, ProcessBlockedEventArgs e)
         {
+            // UWP apps are shown by their UWP name, other apps by their process name, read before
+            // the kill since an exited process has none.
+            var name = e.UwpName ?? e.Process.ProcessName;
+
             // The process is killed before notifying; an exception here goes back to the strategy
             // that raised the event.
             e.Process.Kill();
 
-            // UWP apps are shown by their UWP name, other apps by their process name.
-            blockingNotification.Notify(e.UwpName ?? e.Process.ProcessName);
+            blockingNotification.Notify(name);
         }
 
 

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using FenreNix;
 using FenreNix.Properties;
 using Xunit;
@@ -19,6 +21,15 @@ namespace LanriNex.Tests
         public void ValidSiteAcceptsDomainsAndLocalhostOnly(string site, bool valid)
         {
             Assert.Equal(valid, SiteWhitelist.ValidSite(site));
+        }
+
+        [Fact]
+        public void ValidSiteRefusesALongNameWithoutTopLevelDomainPromptly()
+        {
+            var check = Task.Run(() => SiteWhitelist.ValidSite("abcdefghijklmnopqrstuvwxyzabcdefghij"));
+
+            Assert.True(check.Wait(TimeSpan.FromSeconds(5)));
+            Assert.False(check.Result);
         }
 
         [Theory]

@@ -24,8 +24,8 @@ namespace FenreNix.Blocking.Repository
             foreach (var processDiagnosticInfo in global::Windows.System.Diagnostics.ProcessDiagnosticInfo.GetForProcesses())
             {
                 string filename = processDiagnosticInfo.ExecutableFileName;
-                // The check is case-sensitive, so ".EXE" names skip the hidden-app filter.
-                bool isExe = filename.EndsWith(".exe");
+                // Any case of ".exe" counts, so ".EXE" names also go through the hidden-app filter.
+                bool isExe = filename.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
                 bool isUwpApp = processDiagnosticInfo.IsPackaged;
                 if (isExe && !isUwpApp)
                 {
@@ -65,7 +65,7 @@ namespace FenreNix.Blocking.Repository
                 }
                 else
                 {
-                    // If the lookup fails the entry is still added, with no name or path.
+                    // If the lookup fails the process is skipped, as it has no name or path.
                     try
                     {
                         var process = Process.GetProcessById((int)processDiagnosticInfo.ProcessId);
@@ -77,7 +77,7 @@ namespace FenreNix.Blocking.Repository
                     }
                     catch
                     {
-
+                        continue;
                     }
                 }
 

@@ -21,7 +21,7 @@ namespace FenreNix.Controllers.BrowserUIAModels
     {
         public List<BrowserUIA> Browsers => this.browsers;
 
-        private readonly List<BrowserUIA> browsers = new();
+        private List<BrowserUIA> browsers = new();
 
         private WindowTitleSubscribe windowTitleSubscribe;
 
@@ -66,11 +66,12 @@ namespace FenreNix.Controllers.BrowserUIAModels
 
         /// <summary>
         /// List order matters: HandleWindow takes the first entry whose title is contained in the
-        /// window title.
+        /// window title. A new list replaces the old one whole, so a thread reading the old list
+        /// is not disturbed.
         /// </summary>
         private void InitializeBrowsers()
         {
-            this.browsers.Clear();
+            var browsers = new List<BrowserUIA>();
             foreach (var (name, getUrlStrategy, blockDefaultStrategy, blockLegacyStrategy) in new List<(
             string, IGetUrlStrategy, IBlockStrategy, IBlockStrategy)>
             {
@@ -163,8 +164,10 @@ namespace FenreNix.Controllers.BrowserUIAModels
                 // Setting is read once per rebuild; changes after that rely on the PropertyChanged
                 // handler.
                 var blockStrategy = Properties.Settings.Default.LegacyInputBlocking ? blockLegacyStrategy : blockDefaultStrategy;
-                this.browsers.Add(new BrowserUIA(name, getUrlStrategy, blockStrategy));
+                browsers.Add(new BrowserUIA(name, getUrlStrategy, blockStrategy));
             }
+
+            this.browsers = browsers;
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using Serilog;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows;
@@ -42,8 +43,10 @@ namespace FenreNix.Controllers.BrowserUIAModels
 
         /// <summary>
         /// A normal call (isRecheck false) cancels any pending recheck for the window, so only
-        /// rechecks keep the chain alive.
+        /// rechecks keep the chain alive. One call at a time, as the worker, a full scan and the
+        /// recheck timers share the dictionaries.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void HandleWindow(IntPtr window, string windowTitle, Func<string, string, bool> blockCallback, bool isRecheck)
         {
             var windowExists = IsWindow(window);
@@ -151,15 +154,22 @@ namespace FenreNix.Controllers.BrowserUIAModels
 
         /// <summary>
         /// Runs on a timer thread. A window already showing the block page is left alone; otherwise
-        /// it is handled with a callback that always blocks.
+        /// it is handled with a callback that always blocks. A window gone by then is only logged.
         /// </summary>
         private void Recheck(object state)
         {
-            var window = (IntPtr)state;
-            var title = WindowControl.GetTitle(window);
-            if (!title.StartsWith("Freedom - Page Blocked"))
+            try
             {
-                HandleWindow(window, title, (url, windowTitle) => true, true);
+                var window = (IntPtr)state;
+                var title = WindowControl.GetTitle(window);
+                if (!title.StartsWith("Freedom - Page Blocked"))
+                {
+                    HandleWindow(window, title, (url, windowTitle) => true, true);
+                }
+            }
+            catch (Exception e)
+            {
+                LogDebugUIA("Exception when rechecking: " + e);
             }
         }
 
@@ -198,8 +208,7 @@ namespace FenreNix.Controllers.BrowserUIAModels
             {
 
                 // Debug logging turns itself off once 12 hours have passed since the timestamp.
-                // The Hours component wraps each day, so a gap of exactly one day reads as 0.
-                if ((DateTime.Now - Properties.Settings.Default.DebuggingUIATimestamp).Hours >= 12)
+                if ((DateTime.Now - Properties.Settings.Default.DebuggingUIATimestamp).TotalHours >= 12)
                 {
                     Properties.Settings.Default.DebuggingUIA = false;
                     Properties.Settings.Default.Save();
