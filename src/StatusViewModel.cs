@@ -1084,7 +1084,7 @@ namespace FenreNix
                 return new DelegateCommand(state =>
                 {
                     SentrySdk.AddBreadcrumb("Launch Tour Clicked in App");
-                    BeltaRenurScreen.Show();
+                    FirstRunScreen.Show();
                 });
             }
         }
