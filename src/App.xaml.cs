@@ -103,12 +103,12 @@ namespace FenreNix
             };
 
             // Only Information and above reach the file; Debug lines go to the console only.
-            string appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Beltaren", "freedom-log.txt");
+            string logFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Beltaren", Common.LogFileName);
             var logger = new LoggerConfiguration()
                 .MinimumLevel.Debug()
                 .WriteTo.Console(outputTemplate: "[{Timestamp:HH:mm:ss} {Level:u3}] {Message:lj}{NewLine}{Exception}", theme: AnsiConsoleTheme.Code)
                 .WriteTo.File(
-                    path: appDataPath,
+                    path: logFilePath,
                     restrictedToMinimumLevel: LogEventLevel.Information,
                     outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                     fileSizeLimitBytes: 1073741824,
@@ -297,8 +297,8 @@ namespace FenreNix
 
         private static void UnloadProxy()
         {
-            ProxyManager p = new();
-            p.ProxyEnabled(false);
+            ProxyManager proxyManager = new();
+            proxyManager.ProxyEnabled(false);
             Log.Information("Unloaded proxy");
         }
 
@@ -332,7 +332,7 @@ namespace FenreNix
             try
             {
                 // Close only releases the process handle; the updater keeps running.
-                Process.Start("updater.exe", "/silent").Close();
+                Process.Start(Common.UpdaterPath, "/silent").Close();
             }
             catch (Exception e)
             {

@@ -218,9 +218,9 @@ namespace FenreNix
             {
                 await ApiService.AppUpdate(new AppUpdate { AppName = appName, DeviceId = deviceId });
             }
-            foreach (string id in appsToDelete.ToList())
+            foreach (string appName in appsToDelete.ToList())
             {
-                await ApiService.AppDelete(id);
+                await ApiService.AppDelete(appName);
             }
         }
 

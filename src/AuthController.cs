@@ -107,11 +107,11 @@ namespace FenreNix
         {
             string cpu_ID = string.Empty;
 
-            using var managementClass1 = new ManagementClass("win32_processor");
+            using var processorClass = new ManagementClass("win32_processor");
             ManagementObjectCollection managementObjectCollection;
             try 
             {
-                managementObjectCollection = managementClass1.GetInstances();
+                managementObjectCollection = processorClass.GetInstances();
             } 
             catch(Exception ex)
             {
@@ -145,13 +145,13 @@ namespace FenreNix
                 return GetSavedUniqueIndentifier(); // use saved UUID
             }
 
-            var str1 = "C";
+            var driveLetter = "C";
             var hard_drivie_id = string.Empty;
             
             try 
             {
                 // Only drive C: is read; other volumes never affect the ID.
-                using var managementObject = new ManagementObject("win32_logicaldisk.deviceid=\"" + str1 + ":\"");
+                using var managementObject = new ManagementObject("win32_logicaldisk.deviceid=\"" + driveLetter + ":\"");
                 managementObject.Get();
                 hard_drivie_id = managementObject["VolumeSerialNumber"].ToString();
                 if (hard_drivie_id.Length <= 4)
@@ -214,8 +214,7 @@ namespace FenreNix
                 {
                     byte[] hash = MD5.Create().ComputeHash(Encoding.Default.GetBytes(str));
                     // MD5 yields exactly the 16 bytes that the Guid(byte[]) constructor requires.
-                    Guid wwinspectuuid = new Guid(hash);
-                    return wwinspectuuid.ToString();
+                    return new Guid(hash).ToString();
                 }
                 catch (System.Reflection.TargetInvocationException ex)
                 {

@@ -120,11 +120,11 @@ namespace FenreNix
 
             // if the window title starts with the blocked page host, a redirect most likely failed and the window title is the raw URL rather than the page title.
             // In that case, and for Firefox, Opera, Waterfox and LibreWolf, the browser is allowed to stay open.
-            var isUnkeenanCase = windowTitle.StartsWith("blocked.vendor.example") || 
+            var isExemptTitle = windowTitle.StartsWith("blocked.vendor.example") || 
                                  windowTitle.Equals("Mozilla Firefox") || windowTitle.Contains("Opera") || windowTitle.Contains("Waterfox") || windowTitle.Contains("LibreWolf");
             // Tabs matching the exception titles above are never closed by this early branch; they
             // still go through the normal list check below.
-            if (shouldTerminateBlockedTab && !isUnkeenanCase)
+            if (shouldTerminateBlockedTab && !isExemptTitle)
             {
                 return true;
             }

@@ -233,7 +233,7 @@ namespace FenreNix {
                     if (!loggedIn) {
                         ClearUsername();
                     } else {
-                        SetupAppCenterUserId();
+                        SetupSentryUser();
                     }
                 }
             }
@@ -576,7 +576,7 @@ namespace FenreNix {
             return System.Text.RegularExpressions.Regex.IsMatch(email, @".+@.+\..{2,}");
         }
 
-        private void SetupAppCenterUserId() {
+        private void SetupSentryUser() {
             SentrySdk.ConfigureScope(scope => scope.User = new SentryUser { Id = UserID.ToString(), Email = Username });
         }
 
@@ -590,7 +590,7 @@ namespace FenreNix {
 
             // A missing key or any value that is not a long gives 0. The cast to int keeps only
             // the low 32 bits of larger values.
-            DeviceID = deviceInfo.Device.TryGetValue("id", out var value) ? value is long i ? (int)i : 0 : 0;
+            DeviceID = deviceInfo.Device.TryGetValue("id", out var value) ? value is long deviceIdValue ? (int)deviceIdValue : 0 : 0;
             UserID = deviceInfo.Device.TryGetValue("user_id", out value) ? value is long userIdValue ? (int)userIdValue : 0 : 0;
             DeviceName = deviceInfo.Device.TryGetValue("name", out value) ? value.ToString() : string.Empty;
             AccountType = deviceInfo.AccountType;
@@ -600,7 +600,7 @@ namespace FenreNix {
 
             // Sets the Sentry user again now that IDs are known; the LoggedIn setter may have run
             // before they arrived.
-            SetupAppCenterUserId();
+            SetupSentryUser();
 
             proxyManager.SendProxyProgramBlocklist();
             _ = UpdateBetaUpdatesAvailable();

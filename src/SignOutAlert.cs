@@ -12,7 +12,7 @@ namespace FenreNix
         {
             var actionName = "Log Out";
             var message = "Are you sure you want to log out of Freedom?";
-            ShowUpgradeAlert(actionName, message, action);
+            ShowConfirmationAlert(actionName, message, action);
         }
 
         /// <summary>
@@ -22,13 +22,13 @@ namespace FenreNix
         {
             var actionName = "Quit";
             var message = "Are you sure you want to exit Freedom?";
-            ShowUpgradeAlert(actionName, message, action);
+            ShowConfirmationAlert(actionName, message, action);
         }
 
         /// <summary>
         /// Show confirmation alert and run the action when confirmed
         /// </summary>
-        public static void ShowUpgradeAlert(string actionName, string message, System.Action action)
+        public static void ShowConfirmationAlert(string actionName, string message, System.Action action)
         {
             var alertTitle = "Freedom";
 
@@ -37,10 +37,10 @@ namespace FenreNix
             style.Setters.Add(new Setter(MessageBox.YesButtonContentProperty, actionName));
             style.Setters.Add(new Setter(MessageBox.NoButtonContentProperty, "Cancel"));
 
-            var showSignOutAlert = MessageBox.Show(message, alertTitle, MessageBoxButton.YesNo, style);
+            var result = MessageBox.Show(message, alertTitle, MessageBoxButton.YesNo, style);
 
             // Only an explicit Yes runs the action. Cancel or dismissing the box runs nothing.
-            if (showSignOutAlert == MessageBoxResult.Yes)
+            if (result == MessageBoxResult.Yes)
             {
                 action();
             }

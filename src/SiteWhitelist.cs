@@ -78,14 +78,12 @@ namespace FenreNix
             var webpagePathSearchParams = "(?:/.*)?";
             string pattern = "^ *" + protocolPart + "(?:" + domainName + ")(?:\\." + domainName + ")*" + topLevelDomain + portNumber + webpagePathSearchParams + " *$";
             Match m = new Regex(pattern).Match(site);
-            var standardCompliance = m.Success;
-            if (standardCompliance)
+            if (m.Success)
                 return true;
 
             // Support localhost and 127.0.0.1
             Match m2 = new Regex("^ *" + protocolPart + "(?:localhost|127\\.0\\.0\\.1)" + portNumber + webpagePathSearchParams + " *$").Match(site);
-            var localHostAllowed = m2.Success;
-            return localHostAllowed;
+            return m2.Success;
         }
 
         /// <summary>
@@ -248,9 +246,9 @@ namespace FenreNix
         public static List<AutomationElement> GetEditElement(AutomationElement rootElement, List<AutomationElement> ret)
         {
 
-            Condition elementCondition = new PropertyCondition(AutomationElement.IsControlElementProperty, true);
-            Condition elementCondition2 = new PropertyCondition(AutomationElement.IsEnabledProperty, true);
-            TreeWalker edit_walker = new System.Windows.Automation.TreeWalker(new AndCondition(elementCondition, elementCondition2));
+            Condition controlElementCondition = new PropertyCondition(AutomationElement.IsControlElementProperty, true);
+            Condition enabledCondition = new PropertyCondition(AutomationElement.IsEnabledProperty, true);
+            TreeWalker edit_walker = new System.Windows.Automation.TreeWalker(new AndCondition(controlElementCondition, enabledCondition));
 
             AutomationElement currentElement = edit_walker.GetFirstChild(rootElement);
             while (currentElement != null)
@@ -267,7 +265,7 @@ namespace FenreNix
 
         public static bool IsWindowFullScreen(IntPtr handle)
         {
-            IntPtr monitor = MonitorFromWindow(handle, (uint)1);
+            IntPtr monitor = MonitorFromWindow(handle, 1);
             WindowControl.MonitorInfo monitorInfo = new WindowControl.MonitorInfo();
             RECT rect;
             // Full screen means the window rectangle equals the whole monitor area, not the work

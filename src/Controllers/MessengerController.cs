@@ -19,7 +19,7 @@ namespace FenreNix.Controllers
     /// </summary>
     public class MessengerController
     {
-        const string MESSENGER_DEVICE_NAMESPACE = "device message";
+        const string MESSENGER_DEVICE_EVENT = "device message";
         
         private SocketIO socket;
 
@@ -162,7 +162,7 @@ namespace FenreNix.Controllers
         {
             // Payload is a JSON string in the first argument; parse failures surface inside the
             // socket library, not here.
-            socket.On(MESSENGER_DEVICE_NAMESPACE, (response) =>
+            socket.On(MESSENGER_DEVICE_EVENT, (response) =>
             {
                 Properties.Settings.Default.LastSocketTimestamp = DateTime.Now;
                 Properties.Settings.Default.Save();

@@ -59,8 +59,7 @@ namespace FenreNix.Blocking.Repository
                     windowsApplication.AppUserModelId = diagnosticInfo.AppInfo.AppUserModelId;
 
                     // Awaited once per process, so many store apps make the listing slower.
-                    var img = await GetLogoAsync(diagnosticInfo);
-                    windowsApplication.Icon = img;
+                    windowsApplication.Icon = await GetLogoAsync(diagnosticInfo);
                     windowsApplication.Name = diagnosticInfo.AppInfo.DisplayInfo.DisplayName;
                 }
                 else
@@ -71,8 +70,7 @@ namespace FenreNix.Blocking.Repository
                         var process = Process.GetProcessById((int)processDiagnosticInfo.ProcessId);
 
                         // Get the path
-                        var filenamePath = ProcessUtility.GetProcessPath(process);
-                        windowsApplication.Path = filenamePath;
+                        windowsApplication.Path = ProcessUtility.GetProcessPath(process);
                         windowsApplication.Name = process.ProcessName;
                     }
                     catch
@@ -99,13 +97,13 @@ namespace FenreNix.Blocking.Repository
                 var result = new BitmapImage();
                 using (var stream = await logoReference.OpenReadAsync())
                 {
-                    using (var stream2 = stream.AsStream())
+                    using (var managedStream = stream.AsStream())
                     {
                         result.BeginInit();
                         // OnLoad reads the whole image during EndInit, so the stream can be
                         // disposed right after.
                         result.CacheOption = BitmapCacheOption.OnLoad;
-                        result.StreamSource = stream2;
+                        result.StreamSource = managedStream;
                         result.EndInit();
                         result.Freeze(); // workaround for wrong values being produced when metadata is handed between threads
                     }

@@ -27,7 +27,7 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
                     // The handler is registered before typing, so the text change caused by typing
                     // is not missed.
                     Automation.AddAutomationEventHandler(TextPattern.TextChangedEvent,
-                        urlHandle, TreeScope.Element, automationEventHandler = new AutomationEventHandler(OnPropertyChange));
+                        urlHandle, TreeScope.Element, automationEventHandler = new AutomationEventHandler(OnTextChanged));
 
                     var invokePattern = (InvokePattern)invokePatternObj;
                     invokePattern.Invoke();
@@ -53,7 +53,7 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
             }
         }
 
-        private void OnPropertyChange(object src, AutomationEventArgs e)
+        private void OnTextChanged(object src, AutomationEventArgs e)
         {
             if (src is not AutomationElement urlHandle)
             {

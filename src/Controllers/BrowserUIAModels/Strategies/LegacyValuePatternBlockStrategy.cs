@@ -18,10 +18,10 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
                 LogDebugUIA("No Patterns available");
                 return;
             }
-            if (urlHandle.TryGetCurrentPattern(ValuePattern.Pattern, out object invokePatternObj))
+            if (urlHandle.TryGetCurrentPattern(ValuePattern.Pattern, out object valuePatternObj))
             {
                 LogDebugUIA("Got Value Pattern");
-                var valuePattern = invokePatternObj as ValuePattern;
+                var valuePattern = valuePatternObj as ValuePattern;
 
                 LogDebugUIA("Set url value");
                 valuePattern.SetValue(Common.BlockedSiteUrl);

@@ -20,12 +20,12 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
             try
             {
                 if (urlHandle != null && automationEventHandler == null && urlHandle.TryGetCurrentPattern(ValuePattern.Pattern,
-                    out object invokePatternObj))
+                    out object valuePatternObj))
                 {
                     Automation.AddAutomationEventHandler(TextPattern.TextChangedEvent,
-                        urlHandle, TreeScope.Element, automationEventHandler = new AutomationEventHandler(OnPropertyChange));
+                        urlHandle, TreeScope.Element, automationEventHandler = new AutomationEventHandler(OnTextChanged));
 
-                    var valuePattern = invokePatternObj as ValuePattern;
+                    var valuePattern = valuePatternObj as ValuePattern;
                     // When the field already holds the block address, setting it again raises no
                     // text-changed event, so the handler is called directly.
                     if (valuePattern.Current.Value != Common.BlockedSiteUrl)
@@ -34,7 +34,7 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
                     }
                     else
                     {
-                        OnPropertyChange(urlHandle, null);
+                        OnTextChanged(urlHandle, null);
                     }
                 }
             }
@@ -53,7 +53,7 @@ namespace FenreNix.Controllers.BrowserUIAModels.Strategies
             }
         }
 
-        private void OnPropertyChange(object src, AutomationEventArgs e)
+        private void OnTextChanged(object src, AutomationEventArgs e)
         {
             if (src is not AutomationElement urlHandle)
             {
