@@ -47,7 +47,7 @@ namespace FenreNix
             {
                 Serilog.Log.Information("Posting Session Exchange");
                 string oemName = ManagementHelper.GetDeviceOemName();
-                HttpResponseMessage response = await HttpClientFactory.Get().PostAsync($"session/exchange?session_token={Uri.EscapeDataString(sessionToken)}&hash={Uri.EscapeDataString(hash)}&os=windows&device_name={Uri.EscapeDataString(oemName)}", null);
+                HttpResponseMessage response = await HttpClientFactory.Get().PostAsync($"{FreedomSessionExchangePath}?session_token={Uri.EscapeDataString(sessionToken)}&hash={Uri.EscapeDataString(hash)}&os=windows&device_name={Uri.EscapeDataString(oemName)}", null);
                 string content = await response.Content.ReadAsStringAsync();
                 Serilog.Log.Information("Info status code:" + response.StatusCode);
                 if(!response.IsSuccessStatusCode) 
@@ -172,8 +172,7 @@ namespace FenreNix
                         .ToList();
                 }
 
-                // Same path as FreedomStatusPath, with the query string appended.
-                HttpResponseMessage response = await httpClient.PostAsync("api/v1/device/status/?local_filters=" + string.Join(",", localFilters), stringContent);
+                HttpResponseMessage response = await httpClient.PostAsync(FreedomStatusPath + "?local_filters=" + string.Join(",", localFilters), stringContent);
                 string responseContent = await response.Content.ReadAsStringAsync();
                 Serilog.Log.Debug("Poll status code:" + response.StatusCode);
                 Serilog.Log.Debug("Poll content: " + responseContent);

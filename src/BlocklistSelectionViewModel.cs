@@ -105,7 +105,7 @@ namespace FenreNix
         /// </summary>
         public void UpdateSelectionMenu()
         {
-            (Application.Current as App).Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 // The shared select, unselect and manage items are re-added on every rebuild, so
                 // clearing first keeps them from appearing twice.
@@ -171,7 +171,7 @@ namespace FenreNix
 
         private void UpdateSelectedItems()
         {
-            (Application.Current as App).Dispatcher.Invoke(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 foreach (var item in selectionMenuItem.Items)
                 {

@@ -111,16 +111,16 @@ namespace FenreNix
             var isBlockedPageUrl = false;
             if (Uri.TryCreate(url.IndexOf("://") == -1 ? "https://" + url : url, UriKind.Absolute, out var uri))
             {
-                isBlockedPageUrl = uri.Host.Equals("blocked.vendor.example", StringComparison.OrdinalIgnoreCase);
+                isBlockedPageUrl = uri.Host.Equals(Common.BlockedSiteDomain, StringComparison.OrdinalIgnoreCase);
             }
             
             // Only a tab on the block page host whose title is not yet the block page title is a
             // candidate for closing.
-            var shouldTerminateBlockedTab = isBlockedPageUrl && !windowTitle.StartsWith("Freedom - Page Blocked");
+            var shouldTerminateBlockedTab = isBlockedPageUrl && !windowTitle.StartsWith(Common.FreedomBlockedPageTitle);
 
             // if the window title starts with the blocked page host, a redirect most likely failed and the window title is the raw URL rather than the page title.
             // In that case, and for Firefox, Opera, Waterfox and LibreWolf, the browser is allowed to stay open.
-            var isExemptTitle = windowTitle.StartsWith("blocked.vendor.example") || 
+            var isExemptTitle = windowTitle.StartsWith(Common.BlockedSiteDomain) || 
                                  windowTitle.Equals("Mozilla Firefox") || windowTitle.Contains("Opera") || windowTitle.Contains("Waterfox") || windowTitle.Contains("LibreWolf");
             // Tabs matching the exception titles above are never closed by this early branch; they
             // still go through the normal list check below.

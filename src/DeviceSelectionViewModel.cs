@@ -155,7 +155,7 @@ namespace FenreNix
                     menuItem.CommandParameter = device.id;
                     // Reads the field directly, so selectedItems must be set before the menu is
                     // first built.
-                    menuItem.IsChecked = selectedItems.Contains((int) device.id);
+                    menuItem.IsChecked = selectedItems.Contains(device.id);
                     // Set check marks based on the selected ID's stored
                     selectionMenuItem.Items.Add(menuItem);
                 }
@@ -252,7 +252,7 @@ namespace FenreNix
             try
             {
                 Properties.Settings.Default.DevicesSelected =
-                    new ArrayList((ICollection) tmpIDs);
+                    new ArrayList(tmpIDs);
                 Properties.Settings.Default.Save();
             }
             catch (Exception e)

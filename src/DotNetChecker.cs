@@ -29,7 +29,7 @@ namespace FenreNix
                     int framework_version = CheckFor45PlusVersion((int)ndpKey.GetValue("Release"));
                     Log.Information($".NET Framework Version: {framework_version}");
                     // Versions are encoded as three digits, so 4.5.2 is 452 and 4.8 is 480.
-                    return framework_version >= 452;
+                    return framework_version >= Common.MinimumDotNetVersion;
                 }
                 else
                 {

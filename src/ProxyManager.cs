@@ -380,7 +380,7 @@ namespace FenreNix
 
         private void ShowLaunchErrorAlert(string path, string exceptionMessage)
         {
-            (Application.Current as App).Dispatcher.Invoke(new Action(() =>
+            Application.Current.Dispatcher.Invoke(new Action(() =>
             {
                 // A tiny transparent window is used as the owner so the message box has a parent
                 // when no main window is visible.

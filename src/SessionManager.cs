@@ -145,7 +145,6 @@ namespace FenreNix {
             browserTabManager = new BrowserTabManager(this);
             soundManager = new SoundManager(this);
 
-            BlockingControllerFactory blockingControllerFactory = new BlockingControllerFactory();
             BlockingNotification blockingNotification = new BlockingNotification();
 
             blockingController = BlockingControllerFactory.GetBlockingController(this, blockingNotification);
@@ -612,7 +611,7 @@ namespace FenreNix {
             // that requested it.
             string requestToken = authController.OAuthAccessToken;
 
-            bool? response = await ApiService.GetFeatureFlag("beta_update", requestToken);
+            bool? response = await ApiService.GetFeatureFlag(Common.BetaUpdateFeatureFlag, requestToken);
             if (!response.HasValue)
             {
                 // Don't change anything
@@ -817,7 +816,7 @@ namespace FenreNix {
                 var sessionsRun = response.SessionsRun;
                 var isTrial = AccountType == "trial";
 
-                ((App)Application.Current).Dispatcher.Invoke(() => {
+                Application.Current.Dispatcher.Invoke(() => {
                     Window window = null;
                     if (isTrial) {
                         // Trial users get prompts after sessions 1, 3, 6 and 7, other accounts

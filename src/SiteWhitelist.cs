@@ -106,7 +106,7 @@ namespace FenreNix
         public static IEnumerable<string> PrePopulateWithSubdomain(string site)
         {
             yield return site;
-            yield return site.StartsWith("www.") ? StringUtility.ReplaceFirst(site, "www.", string.Empty) : $"www.{site}";
+            yield return site.StartsWith(Common.SubDomainName) ? StringUtility.ReplaceFirst(site, Common.SubDomainName, string.Empty) : Common.SubDomainName + site;
         }
 
         /// <summary>

@@ -199,9 +199,9 @@ namespace FenreNix
 
         private async void SendStartSessionRequest(int sessionTime)
         {
-            // 2 * 4 * 15 = 120 minutes. A non-premium account asking for more than two hours opens
-            // the dashboard instead, and no request is sent.
-            if (sessionManager.AccountType != "premium" && sessionTime > 2 * 4 * 15)
+            // A non-premium account asking for more than two hours (120 minutes) opens the
+            // dashboard instead, and no request is sent.
+            if (sessionManager.AccountType != "premium" && sessionTime > 120)
             {
                 PageLoader.OpenURL(
                     string.Format(

@@ -231,7 +231,7 @@ namespace FenreNix
                         TaskManagerBlockingItemEnabled = !taskManagerBlockingEnabled || !SessionActive;
                         SystemSettingsBlockingItemEnabled = !systemSettingsBlockingEnabled || !SessionActive;
 
-                        ((App)Application.Current).Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.Invoke(() =>
                         {
                             if (SessionNotificationsEnabled)
                             {

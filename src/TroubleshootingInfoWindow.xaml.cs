@@ -65,7 +65,7 @@ namespace FenreNix
             DirectoryInfo logDirectory = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Beltaren"));
 
             // Include both current and any renamed logs (created by the rolling interval on startup)
-            string fileName = "freedom-log.txt";
+            string fileName = Common.LogFileName;
             // Inserts a wildcard before the extension, giving "freedom-log*.txt". This matches the
             // current log and the rolled ones.
             fileName = fileName.Insert(fileName.LastIndexOf('.'), "*");

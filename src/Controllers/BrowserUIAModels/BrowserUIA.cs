@@ -162,7 +162,7 @@ namespace FenreNix.Controllers.BrowserUIAModels
             {
                 var window = (IntPtr)state;
                 var title = WindowControl.GetTitle(window);
-                if (!title.StartsWith("Freedom - Page Blocked"))
+                if (!title.StartsWith(Common.FreedomBlockedPageTitle))
                 {
                     HandleWindow(window, title, (url, windowTitle) => true, true);
                 }
